@@ -86,7 +86,7 @@ namespace GarviVik.Tests
         [Fact]
         public void MainWindowOpensSiteWithBootScriptAndFillsClientArea()
         {
-            Assert.StartsWith(Logic.Site, shown[0]);
+            Assert.StartsWith(Logic.Site + Environment.NewLine, shown[0]);
             Assert.Equal(Logic.BootScript.Replace("__VER__", Program.Version), web.Scripts[0]);
             form.WindowState = FormWindowState.Normal;
             form.Size = new System.Drawing.Size(900, 600);
