@@ -12,15 +12,14 @@ using System.Windows.Forms;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera, Geolocation, Notifications, OtherSensors, ClipboardRead }
+    public enum CoreWebView2PermissionKind { UnknownPermission, Camera, ClipboardRead }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
     public enum CoreWebView2KeyEventKind { KeyDown, KeyUp, SystemKeyDown, SystemKeyUp }
-    public enum CoreWebView2WebErrorStatus { Unknown, CertificateIsInvalid, ServerUnreachable, Timeout, CannotConnect, HostNameNotResolved, OperationCanceled }
+    public enum CoreWebView2WebErrorStatus { Unknown, CertificateIsInvalid, Timeout, CannotConnect, HostNameNotResolved, OperationCanceled }
 
     public sealed class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { AdditionalBrowserArguments = additionalBrowserArguments; }
-        public string AdditionalBrowserArguments { get; set; }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { }
     }
 
     public sealed class CoreWebView2Environment
