@@ -183,7 +183,7 @@ namespace GarviVik
                     var json = await c.DownloadStringTaskAsync(Logic.UpdateUrl);
                     var latest = Logic.JsonString(json, "version");
                     var url = Logic.JsonString(json, "download");
-                    if (latest.Length == 0 || url.Length == 0 || !Logic.Newer(latest, Program.Version)) return;
+                    if (latest.Length == 0 || !Logic.IsAllowed(url) || !Logic.Newer(latest, Program.Version)) return;
                     if (!Ask.YesNo("في نسخة جديدة من البرنامج (" + latest + ").\nتثبّت التحديث دلوقتي؟ البرنامج وحقوق حساباتك هتفضل زي ما هي.", this)) return;
                     var dir = Path.Combine(Program.AppDir, "updates");
                     Directory.CreateDirectory(dir);
