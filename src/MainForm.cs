@@ -7,7 +7,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 
 namespace GarviVik
 {
@@ -117,7 +116,7 @@ namespace GarviVik
             ctl.AcceleratorKeyPressed += delegate(object o, CoreWebView2AcceleratorKeyPressedEventArgs a)
             {
                 if (a.KeyEventKind != CoreWebView2KeyEventKind.KeyDown && a.KeyEventKind != CoreWebView2KeyEventKind.SystemKeyDown) return;
-                var key = (Keys)(int)a.VirtualKey;
+                var key = (Keys)a.VirtualKey;
                 var ctrl = (ModifierKeys & Keys.Control) != 0;
                 if (key == Keys.F5 || (ctrl && key == Keys.R))
                 {
